@@ -30,10 +30,7 @@ namespace System.ServiceProcess
         {
             get
             {
-                string file = StatusFile();
-                if (!File.Exists(file))
-                    throw new InvalidOperationException("Service " + ServiceName + " was not found.");
-                return (ServiceControllerStatus)Enum.Parse(typeof(ServiceControllerStatus), File.ReadAllText(file).Trim());
+                return (ServiceControllerStatus)Enum.Parse(typeof(ServiceControllerStatus), File.ReadAllText(StatusFile()).Trim());
             }
         }
 
@@ -72,7 +69,7 @@ namespace System.ServiceProcess
         string StatusFile()
         {
             string folder = Environment.GetEnvironmentVariable("SERVICES_DIR");
-            if (string.IsNullOrEmpty(folder) || string.IsNullOrEmpty(ServiceName))
+            if (string.IsNullOrEmpty(folder) || string.IsNullOrEmpty(ServiceName) || !File.Exists(Path.Combine(folder, ServiceName)))
                 throw new InvalidOperationException("Service " + ServiceName + " was not found.");
             return Path.Combine(folder, ServiceName);
         }
