@@ -148,12 +148,7 @@ namespace DSD_DSFCertFix
             certStore = new X509Store(StoreName.My, StoreLocation.LocalMachine);
             certStore.Open(OpenFlags.ReadWrite | OpenFlags.IncludeArchived);
             certs = certStore.Certificates.Find(X509FindType.FindByIssuerName, "eDellRoot", false);
-            cnt = certs.Count;
-            if (cnt < 1)
-            {
-                certStore.Close();
-                return false;
-            }
+            cnt += certs.Count;
             foreach (var cert in certs)
             {
                 Console.Out.WriteLine("removing certificate {0}", cert.SubjectName.Name);
@@ -169,6 +164,7 @@ namespace DSD_DSFCertFix
             {
                 Console.Out.WriteLine("removing certificate {0}", cert.SubjectName.Name);
                 certStore.Remove(cert);
+                succeeded = true;
             }
             certStore.Close();
 
@@ -179,10 +175,11 @@ namespace DSD_DSFCertFix
             {
                 Console.Out.WriteLine("removing certificate {0}", cert.SubjectName.Name);
                 certStore.Remove(cert);
+                succeeded = true;
             }
             certStore.Close();
 
-            return true;
+            return cnt > 0;
         }
         public static bool RemoveDSDCertificate()
         {
@@ -202,12 +199,7 @@ namespace DSD_DSFCertFix
             certStore = new X509Store(StoreName.My, StoreLocation.LocalMachine);
             certStore.Open(OpenFlags.ReadWrite | OpenFlags.IncludeArchived);
             certs = certStore.Certificates.Find(X509FindType.FindByIssuerName, "DSDTestProvider", false);
-            cnt = certs.Count;
-            if (cnt < 1)
-            {
-                certStore.Close();
-                return false;
-            }
+            cnt += certs.Count;
             foreach (var cert in certs)
             {
                 Console.Out.WriteLine("removing certificate {0}", cert.SubjectName.Name);
@@ -223,6 +215,7 @@ namespace DSD_DSFCertFix
             {
                 Console.Out.WriteLine("removing certificate {0}", cert.SubjectName.Name);
                 certStore.Remove(cert);
+                succeeded = true;
             }
             certStore.Close();
 
@@ -233,10 +226,11 @@ namespace DSD_DSFCertFix
             {
                 Console.Out.WriteLine("removing certificate {0}", cert.SubjectName.Name);
                 certStore.Remove(cert);
+                succeeded = true;
             }
             certStore.Close();
 
-            return true;
+            return cnt > 0;
         }
         public static void RestartService(string serviceName, int timeoutMilliseconds)
         {

@@ -132,13 +132,19 @@ namespace DSD_DSFCertFix.Tests
         }
 
         [Fact]
-        public void MainDeletesPluginsOnlyWhenLocalMachineMyHeldEDellRoot()
+        public void MainCleansEveryStoreAndDeletesPluginsOnlyForLocalMachineEDellRoot()
         {
+            Change(StoreName.My, StoreLocation.CurrentUser, true, eDell, dsd);
+            RunMain();
+            Assert.False(Stored(eDell));
+            Assert.False(Stored(dsd));
+            Assert.True(PluginsLeft());
+            Assert.True(Program.succeeded);
+
             Change(StoreName.Root, StoreLocation.LocalMachine, true, eDell);
             RunMain();
             Assert.False(Stored(eDell));
-            Assert.True(PluginsLeft());
-            Assert.True(Program.succeeded);
+            Assert.False(PluginsLeft());
 
             RunMain();
             Assert.False(Program.succeeded);
